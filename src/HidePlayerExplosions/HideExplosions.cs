@@ -120,5 +120,5 @@ internal static class ExplosionRules
     /// </summary>
     public static Maker EnterVisual(Maker current, bool playerVisual) => current == Maker.Unknown && playerVisual ? Maker.Player : current;
 
-    public static Maker EnterTarget(Maker current) => current == Maker.Player ? Maker.Unknown : current;
+    public static Maker EnterTarget(Maker current) => Maker.Other;
 }

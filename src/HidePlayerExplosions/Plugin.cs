@@ -267,7 +267,7 @@ public class Plugin : BaseUnityPlugin
     }
 
     // Every Damage method of every target that takes a damage source, found rather than listed by hand. While a target is being
-    // damaged, an explosion that was the player's is no longer known to be.
+    // damaged, an explosion is taken as someone else's.
     [HarmonyPatch]
     private static class TargetDamagePatch
     {
@@ -303,7 +303,7 @@ public class Plugin : BaseUnityPlugin
         {
             __state = Plugin.maker;
             // Damage dealt by a player explosion can set off another explosion, such as a target
-            // blowing up; clearing Player to Unknown keeps that one showing unless a nested patch
+            // blowing up; setting Other keeps that one showing unless a nested patch
             // decides otherwise.
             Plugin.maker = ExplosionRules.EnterTarget(Plugin.maker);
         }
