@@ -76,7 +76,7 @@ public class Plugin : BaseUnityPlugin
             // chain shows the explosion rather than stopping the spawn.
             return ExplosionRules.LeadsToPlayer(source, isPlayers, baseOf, parentOf);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return false;
         }
